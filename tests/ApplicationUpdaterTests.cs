@@ -54,7 +54,7 @@ namespace SelfUpdater.Tests
         private static readonly string VersionFile = Path.Combine(Installed, @"FR[I\I[ZR]RvP5vA\[O]Ql");
         private static readonly string Started = Path.Combine(Installed, @"started.txt");
 
-        public ApplicationUpdaterTests(UpdateServer server)
+        public ApplicationUpdaterTests()
         {
             if (Directory.Exists(Installed))
             {
