@@ -144,6 +144,12 @@ namespace SelfUpdater
 
             DeleteDirectoryIfExists(tempRoot);
             DeleteDirectoryIfExists(backupPath);
+
+            if (Directory.Exists(tempRoot) || Directory.Exists(backupPath))
+            {
+                throw new Exception(@"Failed to remove leftover update files.");
+            }
+
             Directory.CreateDirectory(tempRoot);
 
             Console.WriteLine(@"Downloading update...");

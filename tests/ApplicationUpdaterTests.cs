@@ -110,6 +110,20 @@ namespace SelfUpdater.Tests
             await Refused(@"Manifest missing download URL.", @"2.0", null, sha256);
             await Refused(@"Manifest missing SHA256.", @"2.0", url, null);
             await Refused(@"Invalid version format: two", @"two", url, sha256);
+
+            // A leftover file that cannot be deleted, as a locked one would be.
+            string leftover = Path.Combine(AppContext.BaseDirectory, @"X3MultiThreadedBootstrapper", @"stale.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(leftover));
+            File.WriteAllText(leftover, @"stale");
+            Process.Start(@"chattr", new[] { @"+i", leftover }).WaitForExit();
+            try
+            {
+                await Refused(@"Failed to remove leftover update files.", @"2.0", url, sha256);
+            }
+            finally
+            {
+                Process.Start(@"chattr", new[] { @"-i", leftover }).WaitForExit();
+            }
         }
 
         private static async Task Refused(string message, string version, string url, string sha256)
