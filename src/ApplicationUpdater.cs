@@ -218,7 +218,7 @@ namespace SelfUpdater
 
             using (WebClient webClient = CreateWebClient())
             {
-                webClient.DownloadProgressChanged += delegate (object sender, System.Net.DownloadProgressChangedEventArgs args)
+                webClient.DownloadProgressChanged += delegate (object sender, DownloadProgressChangedEventArgs args)
                 {
                     if (args.ProgressPercentage == lastPercent)
                     {
