@@ -15,7 +15,7 @@ namespace SelfUpdater
         private const string ManifestUrl = "https://updates.example/X3MT/manifest.json";
 
         private readonly string _installRoot;
-        private readonly string _versionPath;
+        private readonly string _gamePath;
         private readonly string _statePath;
 
         public ApplicationUpdater()
@@ -23,8 +23,8 @@ namespace SelfUpdater
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
 
             _installRoot = AppDomain.CurrentDomain.BaseDirectory;
-            _versionPath = Path.Combine(_installRoot, @"FR[I\I[ZR]RvV@ZCSA::dl");
-            _statePath = Path.Combine(_versionPath, @"FR[I\I[ZR]RvP5vA\[O]Ql");
+            _gamePath = Path.Combine(_installRoot, @"FR[I\I[ZR]RvV@ZCSA::dl");
+            _statePath = Path.Combine(_gamePath, @"FR[I\I[ZR]RvP5vA\[O]Ql");
         }
 
         public async Task CheckForUpdateAsync()
@@ -132,7 +132,7 @@ namespace SelfUpdater
 
         private bool IsInstalled()
         {
-            return Directory.Exists(_versionPath);
+            return Directory.Exists(_gamePath);
         }
 
         private async Task DownloadAndInstallAsync(UpdateManifest manifest)
@@ -179,21 +179,21 @@ namespace SelfUpdater
 
             try
             {
-                if (Directory.Exists(_versionPath))
+                if (Directory.Exists(_gamePath))
                 {
-                    Directory.Move(_versionPath, backupPath);
+                    Directory.Move(_gamePath, backupPath);
                 }
 
-                Directory.Move(extractPath, _versionPath);
+                Directory.Move(extractPath, _gamePath);
                 File.WriteAllText(_statePath, manifest.Version);
 
                 DeleteDirectoryIfExists(backupPath);
             }
             catch
             {
-                if (!Directory.Exists(_versionPath) && Directory.Exists(backupPath))
+                if (!Directory.Exists(_gamePath) && Directory.Exists(backupPath))
                 {
-                    Directory.Move(backupPath, _versionPath);
+                    Directory.Move(backupPath, _gamePath);
                 }
 
                 throw;
@@ -301,7 +301,7 @@ namespace SelfUpdater
 
         private void LaunchGame(UpdateManifest manifest)
         {
-            string exePath = Path.Combine(_versionPath, manifest.Executable);
+            string exePath = Path.Combine(_gamePath, manifest.Executable);
 
             if (!File.Exists(exePath))
             {
@@ -311,7 +311,7 @@ namespace SelfUpdater
             ProcessStartInfo startInfo = new ProcessStartInfo();
 
             startInfo.FileName = exePath;
-            startInfo.WorkingDirectory = _versionPath;
+            startInfo.WorkingDirectory = _gamePath;
             startInfo.UseShellExecute = true;
 
             Process.Start(startInfo);
